@@ -188,6 +188,7 @@ internal static class ApplyUtil
         float multiplier = GetDamageRageMultiplier(instance.gameObject, EnemySpeedUpDamageRageAffects.MoveNav) * EnemySpeedUpConfig.NavMoveMultiplier.Value;
         instance.DefaultSpeed = Mathf.Max(0.1f, original.DefaultSpeed * multiplier);
         instance.DefaultAcceleration = Mathf.Max(0f, original.DefaultAcceleration * multiplier);
+        LogApplied("Nav", instance, multiplier);
     }
 
     internal static void ApplyRb(EnemyRigidbody instance)
@@ -216,6 +217,18 @@ internal static class ApplyUtil
         instance.rotationSpeedIdle = Mathf.Max(0.1f, original.RotationSpeedIdle * multiplier);
         // All four rigidbody speeds share one multiplier and the same 0.1 floor.
         instance.rotationSpeedChase = Mathf.Max(0.1f, original.RotationSpeedChase * multiplier);
+        LogApplied("Rb", instance, multiplier);
+    }
+
+    /// <summary>
+    /// With LogAppliedMultipliers on, logs the multiplier an enemy got, throttled per enemy and kind.
+    /// </summary>
+    internal static void LogApplied(string kind, Component component, float multiplier)
+    {
+        if (EnemySpeedUpConfig.LogAppliedMultipliers.Value)
+        {
+            RateLog.Info(kind + ":" + component.GetInstanceID(), kind + " x" + multiplier.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture) + " applied to " + component.gameObject.name);
+        }
     }
 
     internal static float GetVisualMultiplier(Component component)
