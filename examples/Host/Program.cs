@@ -51,7 +51,10 @@ Console.WriteLine("[Level] HUD: " + string.Join(" | ", GUI.LastPass.Where(d => d
 Object.Destroy(manager);
 Console.WriteLine("[Loader] plugins destroyed, patches removed");
 
-internal sealed class Level
+/// <summary>
+/// The level's builders; the tests build their levels with them too.
+/// </summary>
+public sealed class Level
 {
     public GameObject Clown;
     public PlayerAvatar Local;
@@ -59,31 +62,41 @@ internal sealed class Level
     public ValuableObject[] Orbs;
     public GameObject Walker;
 
-    public static Level Build()
+    public static void Managers()
     {
         new GameObject("GameManager").AddComponent<GameManager>();
         new GameObject("RoundDirector").AddComponent<RoundDirector>();
         new GameObject("AssetManager").AddComponent<AssetManager>();
         new GameObject("ChatManager").AddComponent<ChatManager>();
+    }
 
+    public static Level Build()
+    {
+        Managers();
         Level level = new Level();
         level.Local = Player("Local", new Vector3(0f, 0f, 6f), 1001);
         level.Local.isLocal = true;
         PlayerAvatar.instance = level.Local;
         level.Other = Player("Other", new Vector3(3f, 0f, 6f), 1002);
-        level.Clown = BuildClown();
+        level.Clown = BuildClown(Vector3.zero);
         level.Orbs = new[] { Orb("Orb A", new Vector3(10f, 0f, 0f), 120f, 2001), Orb("Orb B", new Vector3(10.4f, 0f, 0f), 80f, 2002) };
 
-        level.Walker = new GameObject("Walker");
-        level.Walker.transform.position = new Vector3(-10f, 0f, 0f);
-        level.Walker.AddComponent<Rigidbody>();
-        level.Walker.AddComponent<EnemyRigidbody>();
-        level.Walker.AddComponent<EnemyNavMeshAgent>();
-        level.Walker.AddComponent<EnemyHealth>();
+        level.Walker = BuildWalker("Walker", new Vector3(-10f, 0f, 0f));
         return level;
     }
 
-    private static PlayerAvatar Player(string name, Vector3 position, int viewId)
+    public static GameObject BuildWalker(string name, Vector3 position)
+    {
+        GameObject go = new GameObject(name);
+        go.transform.position = position;
+        go.AddComponent<Rigidbody>();
+        go.AddComponent<EnemyRigidbody>();
+        go.AddComponent<EnemyNavMeshAgent>();
+        go.AddComponent<EnemyHealth>();
+        return go;
+    }
+
+    public static PlayerAvatar Player(string name, Vector3 position, int viewId)
     {
         GameObject go = new GameObject(name);
         go.transform.position = position;
@@ -96,9 +109,10 @@ internal sealed class Level
         return go.AddComponent<PlayerAvatar>();
     }
 
-    private static GameObject BuildClown()
+    public static GameObject BuildClown(Vector3 position)
     {
         GameObject go = new GameObject("Clown");
+        go.transform.position = position;
         go.AddComponent<PhotonView>().ViewID = 3001;
         go.AddComponent<Enemy>();
         go.AddComponent<EnemyVision>();
@@ -136,7 +150,7 @@ internal sealed class Level
         return go;
     }
 
-    private static ValuableObject Orb(string name, Vector3 position, float value, int viewId)
+    public static ValuableObject Orb(string name, Vector3 position, float value, int viewId)
     {
         GameObject go = new GameObject(name);
         go.transform.position = position;

@@ -768,6 +768,50 @@ namespace ZALDEDEX.ClownBeamTrackingEnhancements
         }
 
         /// <summary>
+        /// Holds each beam HurtCollider's knockback as it was before the multiplier, keyed by its
+        /// GetInstanceID, so a later apply rescales from these base values as SenseOriginals does.
+        /// </summary>
+        private sealed class KnockbackOriginal
+        {
+            public float PlayerHitForce;
+            public float PlayerTumbleForce;
+            public float PlayerTumbleTorque;
+        }
+
+        private static readonly Dictionary<int, KnockbackOriginal> KnockbackOriginals =
+            new Dictionary<int, KnockbackOriginal>();
+
+        /// <summary>
+        /// Every HurtCollider under the clown, inactive ones included, gets its base hit force,
+        /// tumble force and tumble torque times KnockbackMultiplier, clamped to 1 to 10 like the
+        /// sense multipliers.
+        /// </summary>
+        private static void ApplyKnockbackMultiplier(EnemyBeamer beamer)
+        {
+            if (beamer == null) return;
+
+            float knockback = Mathf.Clamp(ClownBeamTrackingEnhancements.CfgKnockbackMultiplier.Value, 1f, 10f);
+            foreach (HurtCollider hurt in beamer.GetComponentsInChildren<HurtCollider>(true))
+            {
+                int key = hurt.GetInstanceID();
+                if (!KnockbackOriginals.TryGetValue(key, out KnockbackOriginal orig))
+                {
+                    orig = new KnockbackOriginal
+                    {
+                        PlayerHitForce = hurt.playerHitForce,
+                        PlayerTumbleForce = hurt.playerTumbleForce,
+                        PlayerTumbleTorque = hurt.playerTumbleTorque
+                    };
+                    KnockbackOriginals[key] = orig;
+                }
+
+                hurt.playerHitForce = orig.PlayerHitForce * knockback;
+                hurt.playerTumbleForce = orig.PlayerTumbleForce * knockback;
+                hurt.playerTumbleTorque = orig.PlayerTumbleTorque * knockback;
+            }
+        }
+
+        /// <summary>
         /// Awake and OnSpawn both apply the multipliers, and because of the snapshot the second
         /// call does not stack on the first.
         /// </summary>
@@ -776,6 +820,7 @@ namespace ZALDEDEX.ClownBeamTrackingEnhancements
         private static void Awake_Postfix(EnemyBeamer __instance)
         {
             ApplySenseMultipliers(__instance);
+            ApplyKnockbackMultiplier(__instance);
         }
 
         [HarmonyPatch(typeof(EnemyBeamer), "OnSpawn")]
@@ -783,6 +828,7 @@ namespace ZALDEDEX.ClownBeamTrackingEnhancements
         private static void OnSpawn_Postfix(EnemyBeamer __instance)
         {
             ApplySenseMultipliers(__instance);
+            ApplyKnockbackMultiplier(__instance);
         }
 
         /// <summary>
