@@ -204,6 +204,11 @@ namespace BepInEx.Configuration
         public string GetSerializedValue()
         {
             object value = BoxedValue;
+            if (value is bool flag)
+            {
+                return flag ? "true" : "false";
+            }
+
             return value is IFormattable formattable ? formattable.ToString(null, CultureInfo.InvariantCulture) : value?.ToString() ?? string.Empty;
         }
 
