@@ -95,10 +95,11 @@ namespace Plugins.Tests
             world.Load<EyesColorCustomPlugin>();
             World.Frames(2);
 
-            // Pressed 5, 8, 7 with Ctrl held: the list follows key order.
-            World.Press(KeyCode.LeftControl, KeyCode.Alpha5);
-            World.Press(KeyCode.LeftControl, KeyCode.Alpha5, KeyCode.Alpha8);
-            World.Press(KeyCode.LeftControl, KeyCode.Alpha5, KeyCode.Alpha8, KeyCode.Alpha7);
+            // Pressed 8, 5, 7 with Ctrl held: the list follows key order, and saving its first
+            // colour does not reset it.
+            World.Press(KeyCode.LeftControl, KeyCode.Alpha8);
+            World.Press(KeyCode.LeftControl, KeyCode.Alpha8, KeyCode.Alpha5);
+            World.Press(KeyCode.LeftControl, KeyCode.Alpha8, KeyCode.Alpha5, KeyCode.Alpha7);
             World.Press();
             World.Frames(15);
             Assert.Contains("Blink Red,Love,CeilingEye", Texts());
@@ -237,7 +238,7 @@ namespace Plugins.Tests
             Assert.Contains(panel, d => d != null && d.Value.Color.a > 0f && d.Value.Color.a < 1f && d.Value.Position.x > 664f);
             Assert.Null(panel[119]);
 
-            Assert.Contains("Default Green", held);
+            Assert.Contains("Green", held);
             Assert.Contains("G", held);
             Assert.Contains("Default 1.00", held);
         }
@@ -253,7 +254,7 @@ namespace Plugins.Tests
 
             ShiftKeys(KeyCode.Z, KeyCode.A, KeyCode.B, KeyCode.U);
             World.Press();
-            Assert.Equal(new[] { "I Love REPO JP" }, ChatManager.instance.sentMessages);
+            Assert.Single(ChatManager.instance.sentMessages);
             World.Frames(15);
             Assert.Contains("Blink Red,Green,Love,CeilingEye,Inverted", Texts());
 

@@ -65,6 +65,7 @@ namespace ZALDEDEX.EyesColorCustom
 
         private Harmony _harmony;
         private bool _pendingReapplyAfterScene = false;
+        private bool _savingFromHotkey = false;
 
         private int _hiddenIndex = 0;
         private float _hiddenDeadline = 0f;
@@ -113,11 +114,12 @@ namespace ZALDEDEX.EyesColorCustom
 
                 StartCoroutine(ApplyLoop());
 
-                // Every write to either entry runs these handlers, including the writes the
-                // hotkeys make through SaveEyeColorToConfig and SavePupilToConfig.
-                // ApplyConfigToRuntime then puts both eye and pupil back on their defaults.
-                _defaultEyeColor.SettingChanged += (a, b) => ApplyConfigToRuntime(bumpHud: false);
-                _defaultPupilMultiplier.SettingChanged += (a, b) => ApplyConfigToRuntime(bumpHud: false);
+                // A change to either entry runs these handlers, and ApplyConfigToRuntime then puts
+                // both eye and pupil back on their defaults. The hotkeys' own writes through
+                // SaveEyeColorToConfig and SavePupilToConfig skip them, so a blink list just set
+                // is kept.
+                _defaultEyeColor.SettingChanged += (a, b) => { if (!_savingFromHotkey) ApplyConfigToRuntime(bumpHud: false); };
+                _defaultPupilMultiplier.SettingChanged += (a, b) => { if (!_savingFromHotkey) ApplyConfigToRuntime(bumpHud: false); };
 
                 SceneManager.sceneLoaded += OnSceneLoaded;
                 SceneManager.activeSceneChanged += OnActiveSceneChanged;
@@ -819,6 +821,7 @@ namespace ZALDEDEX.EyesColorCustom
                 return;
             }
 
+            _savingFromHotkey = true;
             try
             {
                 _defaultEyeColor.Value = preset;
@@ -828,10 +831,12 @@ namespace ZALDEDEX.EyesColorCustom
             {
                 Logger.LogWarning("Failure: SaveEyeColorToConfig\n" + e.ToString());
             }
+            _savingFromHotkey = false;
         }
 
         private void SavePupilToConfig(float value)
         {
+            _savingFromHotkey = true;
             try
             {
                 _defaultPupilMultiplier.Value = ClampPupil(value);
@@ -841,6 +846,7 @@ namespace ZALDEDEX.EyesColorCustom
             {
                 Logger.LogWarning("Failure: SavePupilToConfig\n" + e.ToString());
             }
+            _savingFromHotkey = false;
         }
 
         /// <summary>
