@@ -51,18 +51,6 @@ namespace UnityEngine
             GUI.EndPass();
         }
 
-        /// <summary>
-        /// Runs whole frames at the given rate for about the given time.
-        /// </summary>
-        public static void Run(float seconds, float framesPerSecond = 60f)
-        {
-            int frames = Mathf.RoundToInt(seconds * framesPerSecond);
-            for (int i = 0; i < frames; i++)
-            {
-                Frame(1f / framesPerSecond);
-            }
-        }
-
         private static List<MonoBehaviour> Running()
         {
             return GameObject.Live.ToArray()
@@ -134,8 +122,6 @@ namespace UnityEngine
 
         public static float deltaTime => delta;
 
-        public static float unscaledDeltaTime => delta;
-
         public static float time => now;
 
         public static float unscaledTime => unscaledNow;
@@ -181,8 +167,6 @@ namespace UnityEngine
         public static bool GetKey(KeyCode key) => held.Contains(key);
 
         public static bool GetKeyDown(KeyCode key) => held.Contains(key) && !previous.Contains(key);
-
-        public static bool anyKey => held.Count > 0;
 
         public static bool anyKeyDown => held.Any(k => !previous.Contains(k));
     }

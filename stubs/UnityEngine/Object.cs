@@ -152,8 +152,6 @@ namespace UnityEngine
 
         public GameObject gameObject => this;
 
-        public bool activeSelf => selfActive;
-
         public bool activeInHierarchy => !destroyed && selfActive && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         public Scene scene => SceneManager.SceneOf(this);
@@ -458,10 +456,6 @@ namespace UnityEngine
         }
 
         public Transform root => parentTransform == null ? this : parentTransform.root;
-
-        public int childCount => children.Count;
-
-        public Transform GetChild(int index) => children[index];
 
         public Vector3 position
         {

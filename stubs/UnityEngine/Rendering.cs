@@ -186,8 +186,6 @@ namespace UnityEngine
 
         public void SetPixel(int x, int y, Color color) => pixels[y * width + x] = color;
 
-        public Color GetPixel(int x, int y) => pixels[y * width + x];
-
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
         {
         }

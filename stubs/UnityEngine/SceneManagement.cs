@@ -38,8 +38,6 @@ namespace UnityEngine.SceneManagement
 
         public static event Action<Scene, Scene> activeSceneChanged;
 
-        public static Scene GetActiveScene() => active;
-
         internal static Scene SceneOf(GameObject go) => go.transform.root.gameObject.keptOnLoad ? Kept : active;
 
         public static void LoadScene(string sceneName)
