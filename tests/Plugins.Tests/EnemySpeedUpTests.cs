@@ -4,7 +4,6 @@
  * compounding on re-apply, exclusion by exact type or GameObject name, the master-client rule, the
  * damage-rage factor and the debounced reload. The first late-spawn pass runs 2 s after load.
  */
-using System;
 using System.IO;
 using System.Linq;
 using EnemySpeedUp;
@@ -51,9 +50,9 @@ namespace Plugins.Tests
 
             Assert.Equal(3f, EnemySpeedUpConfig.NavMoveMultiplier.Value);
             string file = File.ReadAllText(World.ConfigPath(Guid));
-            Assert.Contains("EnableAttackIntervalAcceleration = false", file, StringComparison.OrdinalIgnoreCase);
+            Assert.Contains("EnableAttackIntervalAcceleration = false", file);
             Assert.Contains("DamageRageAffects = Anim", file);
-                        Assert.Contains(Guid, Harmony.GetPatchInfo(AccessTools.Method(typeof(EnemyNavMeshAgent), "OverrideAgent")).Owners);
+            Assert.Contains(Guid, Harmony.GetPatchInfo(AccessTools.Method(typeof(EnemyNavMeshAgent), "OverrideAgent")).Owners);
             Assert.Contains(Guid, Harmony.GetPatchInfo(AccessTools.Method(typeof(EnemyBeamerAnim), "Update")).Transpilers.Select(p => p.owner));
             Assert.Contains(Guid, Harmony.GetPatchInfo(AccessTools.Method(typeof(EnemyBeamer), "Update")).Postfixes.Select(p => p.owner));
             Assert.Equal(new[] { "Brute", "Runner" }, RuntimeCache.ExcludedNames.OrderBy(n => n));
