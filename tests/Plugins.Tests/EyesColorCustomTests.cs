@@ -247,10 +247,10 @@ namespace Plugins.Tests
         public void HiddenSequenceShimmersWithMaxPupilsForTenSecondsAndChats()
         {
             using World world = new World();
+            World.WriteConfig(Guid, "[1_Defaults]\nDefaultEyeColor = Inverted\nDefaultPupilMultiplier = 0.8\n");
             PlayerAvatar player = Local();
             world.Load<EyesColorCustomPlugin>();
             World.Frames(15);
-            EyeState before = player.playerHealth.eyeOverrideState;
 
             ShiftKeys(KeyCode.Z, KeyCode.A, KeyCode.B, KeyCode.U);
             World.Press();
@@ -270,8 +270,9 @@ namespace Plugins.Tests
             Assert.Equal(5, seen.Count);
             Assert.Equal(3f, smallest);
             World.Frames(120);
-            Assert.Equal(1f, player.pupilSizeMultiplier);
-            Assert.Equal(new[] { before }, Runs(player, 30));
+            Assert.Equal(0.8f, player.pupilSizeMultiplier);
+            Assert.Equal(new[] { EyeState.EyeINVERTED }, Runs(player, 30));
+            Assert.DoesNotContain(world.Logs, line => line.Contains("Failure"));
         }
 
         [Fact]

@@ -589,12 +589,13 @@ namespace ZALDEDEX.EyesColorCustom
 
         private void ApplyEye()
         {
+            // Taken before the null check: the getter may end the hidden effect and drop the cache.
+            EyeColorPreset desired = GetDesiredEyePreset(Mathf.Clamp(_blinkIntervalSeconds.Value, 0.05f, 5.0f));
             if (_cachedHealth == null || !_cachedHealth)
             {
                 return;
             }
 
-            EyeColorPreset desired = GetDesiredEyePreset(Mathf.Clamp(_blinkIntervalSeconds.Value, 0.05f, 5.0f));
             // Off and Random are never sent to the game. Random has already been resolved by
             // GetConfiguredDefaultEyeColor, so it only reaches here as a literal value.
             bool apply = desired != EyeColorPreset.Off && desired != EyeColorPreset.Random;
