@@ -82,6 +82,12 @@ public class EnemyNavMeshAgent : MonoBehaviour
     private float overrideTimer;
     private float stopTimer;
 
+    private void Awake()
+    {
+        speed = DefaultSpeed;
+        acceleration = DefaultAcceleration;
+    }
+
     private void Update()
     {
         if (overrideTimer > 0f)

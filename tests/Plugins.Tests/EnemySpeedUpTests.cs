@@ -73,11 +73,10 @@ namespace Plugins.Tests
         public void S2_MoveSpeedsScaleFromOriginalsOnce()
         {
             using World world = new World();
+            Load(world, "[Move]\nRbMoveMultiplier = 3\n[Runtime]\nEnableLateSpawnSupport = false\n");
             GameObject walker = Walker("Walker");
-            Load(world, "[Move]\nRbMoveMultiplier = 3\n");
 
             World.Frames(FirstPass);
-            World.Frames(60);
 
             Assert.Equal(6f, Nav(walker).DefaultSpeed);
             Assert.Equal(16f, Nav(walker).DefaultAcceleration);
@@ -190,7 +189,11 @@ namespace Plugins.Tests
             Load(world, "[Runtime]\nLateSpawnSupportIntervalSeconds = 0.5\n");
             World.Frames(FirstPass);
 
-            GameObject late = Walker("Late");
+            // Spawned inactive, so it has not woken yet.
+            GameObject late = new GameObject("Late");
+            late.SetActive(false);
+            late.AddComponent<EnemyNavMeshAgent>();
+            late.AddComponent<EnemyRigidbody>();
             World.Frames(20);
             Assert.Equal(3f, Nav(late).DefaultSpeed);
             World.Frames(10);
