@@ -1,6 +1,7 @@
 /*
  * Clown jobs C2..C8: senses (C2), beam range (C3), knockback (C4), zero start delay (C5), the attack
- * with its walk, random move, jump, target switch and spin (C6), no kick (C7) and tracking (C8),
+ * with its walk, random move, jump, target switch and spin (C6), no kick (C7) and tracking (C8, at
+ * one pitch rate whichever way the clown faces),
  * with the rules they rest on: no compounding, reversed duration bounds, target switch only to another
  * player in range with the fallback to the last switched one, and clients never driving the clown.
  */
@@ -212,6 +213,38 @@ namespace Plugins.Tests
             World.Frames(50);
             Assert.Equal(90f, clown.transform.eulerAngles.y, 1);
             Assert.InRange(Mathf.DeltaAngle(LaserPitchTo(clown, high), clown.laserRayTransform.localEulerAngles.x), -1f, 1f);
+        }
+
+        [Fact]
+        public void LaserPitchFollowsAClimbingTargetAtOneRateWhicheverWayTheClownFaces()
+        {
+            float facingForward = PitchShareAfterClimb(6f);
+            float facingBack = PitchShareAfterClimb(-6f);
+
+            // 2 x deltaTime per frame covers about 0.87 of the change in 1 s.
+            Assert.Equal(0.87f, facingForward, 2);
+            Assert.Equal(facingForward, facingBack, 2);
+        }
+
+        /// <summary>
+        /// The share of a target's 5 m climb that the laser pitch covers in 1 s of the beam, the
+        /// target standing at z on the clown's level.
+        /// </summary>
+        private static float PitchShareAfterClimb(float z)
+        {
+            using World world = new World();
+            Load(world, Still + "AttackTrackSpeed = 6\nAttackRandomTargetSwitchEnabled = false\nZeroAttackStartDelay = true\nBeamDurationMinSeconds = 5\nBeamDurationMaxSeconds = 5\n");
+            EnemyBeamer clown = Clown();
+            PlayerAvatar player = Level.Player("Climber", new Vector3(0f, 0f, z), 1001);
+            clown.GetComponent<EnemyVision>().VisionTrigger(player);
+            World.Frames(120);
+            Assert.Equal(EnemyBeamer.State.Attack, clown.currentState);
+
+            float from = clown.laserRayTransform.localEulerAngles.x;
+            player.transform.position += Vector3.up * 5f;
+            float to = LaserPitchTo(clown, player);
+            World.Frames(60);
+            return Mathf.DeltaAngle(from, clown.laserRayTransform.localEulerAngles.x) / Mathf.DeltaAngle(from, to);
         }
 
         private static ClownBeamTrackingEnhancements Load(World world, string settings)

@@ -1090,9 +1090,9 @@ namespace ZALDEDEX.ClownBeamTrackingEnhancements
                 return false;
             }
 
-            // This is a world rotation from the laser ray to the target's vision point, holding
-            // both yaw and pitch.
-            Quaternion aimTarget = Quaternion.LookRotation(target.PlayerVisionTarget.VisionTransform.position - __instance.laserRayTransform.position);
+            // Only the pitch of the look rotation from the laser ray to the target's vision point
+            // is kept, so it blends with the pitch-only value stored on the previous frame.
+            Quaternion aimTarget = Quaternion.Euler(Quaternion.LookRotation(target.PlayerVisionTarget.VisionTransform.position - __instance.laserRayTransform.position).eulerAngles.x, 0f, 0f);
 
             Quaternion prev = FR_AimVerticalTarget(__instance);
             // An identity value, set outside attacks, counts as no previous aim, so the first
@@ -1115,8 +1115,8 @@ namespace ZALDEDEX.ClownBeamTrackingEnhancements
             localRot = Quaternion.Euler(__instance.laserRayTransform.eulerAngles.x, 0f, 0f);
             __instance.laserRayTransform.rotation = oldRot;
 
-            // The stored value is a local pitch-only rotation, and on the next frame it is the
-            // value blended toward aimTarget.
+            // The stored value is a pitch-only rotation, and on the next frame it is the value
+            // blended toward aimTarget.
             FR_AimVerticalTarget(__instance) = localRot;
 
             if (__instance.aimVerticalTransform != null)
