@@ -95,15 +95,15 @@ namespace Plugins.Tests
 
             clown.GetComponent<EnemyVision>().VisionTrigger(players[0]);
             HashSet<PlayerAvatar> targets = new HashSet<PlayerAvatar>();
-            int attackFrames = 0, walked = 0, moved = 0;
+            int attackFrames = 0, walked = 0, moved = 0, movedRun = 0, longestMove = 0;
             float yaw = clown.transform.eulerAngles.y, run = 0f, longestRun = 0f;
             for (int i = 0; i < 600 && IsAttacking(clown); i++)
             {
                 World.Frames(1);
                 attackFrames += clown.currentState == EnemyBeamer.State.Attack ? 1 : 0;
                 targets.Add(World.GetField<PlayerAvatar>(clown, "playerTarget"));
-                if (players.Any(p => Vector3.Distance(nav.destination, p.transform.position) < 0.01f)) walked++;
-                else moved++;
+                if (players.Any(p => Vector3.Distance(nav.destination, p.transform.position) < 0.01f)) { walked++; movedRun = 0; }
+                else { moved++; longestMove = Mathf.Max(longestMove, ++movedRun); }
                 float turn = Mathf.DeltaAngle(yaw, clown.transform.eulerAngles.y);
                 yaw = clown.transform.eulerAngles.y;
                 run = turn * run > 0f ? run + turn : turn;
@@ -113,6 +113,8 @@ namespace Plugins.Tests
             Assert.Equal(EnemyBeamer.State.Seek, clown.currentState);
             Assert.InRange(attackFrames / 60f, 1.98f, 4.02f);
             Assert.True(walked > 0 && moved > 0, $"walked {walked}, moved {moved}");
+            // A random move's point stands for the frames the agent takes to reach it.
+            Assert.True(longestMove > 5, "longest random move " + longestMove);
             Assert.True(clown.GetComponent<EnemyRigidbody>().jumpImpulses > 0);
             Assert.True(clown.GetComponent<Rigidbody>().velocity.y > 0f);
             Assert.Equal(players, targets.OrderBy(p => p.name));

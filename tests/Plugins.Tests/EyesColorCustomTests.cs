@@ -95,11 +95,11 @@ namespace Plugins.Tests
             world.Load<EyesColorCustomPlugin>();
             World.Frames(2);
 
-            // Pressed 8, 5, 7 with Ctrl held: the list follows key order, and saving its first
-            // colour does not reset it.
+            // Pressed 8, 7, 5 with Ctrl held: the list follows key order, and saving its first
+            // colour, a new one each press, does not reset it.
             World.Press(KeyCode.LeftControl, KeyCode.Alpha8);
-            World.Press(KeyCode.LeftControl, KeyCode.Alpha8, KeyCode.Alpha5);
-            World.Press(KeyCode.LeftControl, KeyCode.Alpha8, KeyCode.Alpha5, KeyCode.Alpha7);
+            World.Press(KeyCode.LeftControl, KeyCode.Alpha8, KeyCode.Alpha7);
+            World.Press(KeyCode.LeftControl, KeyCode.Alpha8, KeyCode.Alpha7, KeyCode.Alpha5);
             World.Press();
             World.Frames(15);
             Assert.Contains("Blink Red,Love,CeilingEye", Texts());

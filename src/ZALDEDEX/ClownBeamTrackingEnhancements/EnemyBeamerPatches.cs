@@ -288,10 +288,12 @@ namespace ZALDEDEX.ClownBeamTrackingEnhancements
         /// behaviour fires when its timer reaches zero or below. LastTargetViewId stores the Photon
         /// view ID of the last player picked by a random switch, where 0 means none yet. The Spin
         /// fields override the body's yaw in RotationLogic_Prefix for as long as Spinning is true.
+        /// MoveTarget holds the point of the last random move until the agent reaches it.
         /// </summary>
         private sealed class AttackRuntime
         {
             public float NextMoveTimer;
+            public Vector3? MoveTarget;
             public float NextJumpTimer;
 
             public float NextTargetSwitchTimer;
@@ -401,7 +403,8 @@ namespace ZALDEDEX.ClownBeamTrackingEnhancements
         /// <summary>
         /// Sets the agent's destination to the target's position on every frame it is called. The
         /// callers run it just before ApplyAttackRandomMove, so when a random move fires on the
-        /// same frame, its destination replaces this one.
+        /// same frame, its destination replaces this one, and it stands until the agent is within
+        /// 0.25 m of it.
         /// </summary>
         private static void ApplyAttackWalkForward(EnemyBeamer beamer)
         {
@@ -414,6 +417,15 @@ namespace ZALDEDEX.ClownBeamTrackingEnhancements
             Enemy enemy = GetEnemy(beamer);
             EnemyNavMeshAgent nav = GetEnemyNavMeshAgent(enemy, beamer);
             if (nav == null) return;
+
+            AttackRuntime rt = GetRuntime(beamer);
+            if (rt != null && rt.MoveTarget.HasValue)
+            {
+                Vector3 left = rt.MoveTarget.Value - nav.transform.position;
+                left.y = 0f;
+                if (left.sqrMagnitude > 0.0625f) return;
+                rt.MoveTarget = null;
+            }
 
             nav.Stop(0f);
             nav.SetDestination(target.transform.position);
@@ -467,6 +479,7 @@ namespace ZALDEDEX.ClownBeamTrackingEnhancements
             dir.Normalize();
 
             Vector3 moveTo = basePos + dir * dist;
+            rt.MoveTarget = moveTo;
 
             nav.Stop(0f);
             nav.SetDestination(moveTo);
@@ -955,9 +968,10 @@ namespace ZALDEDEX.ClownBeamTrackingEnhancements
 
         /// <summary>
         /// Fully replaces the Attack state. Its first frame clears stateImpulse, sets the beam
-        /// timer, cancels any spin, reschedules all random timers, puts the nav agent back on the
-        /// body's position and clears its path, and resets the aim lerp. Every frame after that
-        /// runs the same behaviour sequence as AttackStart and counts the timer down.
+        /// timer, cancels any spin, reschedules all random timers, drops any pending random move,
+        /// puts the nav agent back on the body's position and clears its path, and resets the aim
+        /// lerp. Every frame after that runs the same behaviour sequence as AttackStart and counts
+        /// the timer down.
         /// </summary>
         [HarmonyPatch(typeof(EnemyBeamer), "StateAttack")]
         [HarmonyPrefix]
@@ -980,6 +994,7 @@ namespace ZALDEDEX.ClownBeamTrackingEnhancements
                     rt.NextSpinCheckTimer = UnityEngine.Random.Range(0.35f, 1.1f);
                     rt.NextJumpTimer = UnityEngine.Random.Range(0.35f, 1.1f);
                     rt.NextMoveTimer = UnityEngine.Random.Range(0.15f, 0.55f);
+                    rt.MoveTarget = null;
                     rt.Spinning = false;
                     rt.SpinTimer = 0f;
                 }
