@@ -277,19 +277,19 @@ internal static class ApplyUtil
         // into 0..max.
         float max = Mathf.Max(1f, health.health);
         float current = Mathf.Clamp(health.healthCurrent, 0f, max);
-        float missingRatio = current / max;
-        // Rage is the fraction of health lost. With health 100 and healthCurrent 25, missingRatio
+        float currentRatio = current / max;
+        // Rage is the fraction of health lost. With health 100 and healthCurrent 25, currentRatio
         // is 0.25 and rage is 0.75. With DamageRageMaxMultiplier 2 the factor is then 1 + 0.75 × 1
         // = 1.75, and full health gives 1.
         float rage;
         switch (EnemySpeedUpConfig.DamageRageMode.Value)
         {
             case EnemySpeedUpDamageRageMode.CurrentHpRatio:
-                rage = 1f - missingRatio;
+                rage = 1f - currentRatio;
                 break;
             case EnemySpeedUpDamageRageMode.MissingHpRatio:
             default:
-                rage = 1f - missingRatio;
+                rage = 1f - currentRatio;
                 break;
         }
 
