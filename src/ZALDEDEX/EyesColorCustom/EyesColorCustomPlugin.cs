@@ -64,7 +64,7 @@ namespace ZALDEDEX.EyesColorCustom
         private readonly HashSet<int> _ctrlHeldDigitsPrev = new HashSet<int>();
 
         private Harmony _harmony;
-        private bool _pendingReapplyAfterScene = false;
+        private bool _pendingReapply = false;
         private bool _savingFromHotkey = false;
 
         private int _hiddenIndex = 0;
@@ -344,7 +344,7 @@ namespace ZALDEDEX.EyesColorCustom
             // after startup behaves the same way.
             if ((Time.unscaledTime - _lastCosmeticReapplyRequestTime) < 1.0f)
             {
-                _pendingReapplyAfterScene = true;
+                _pendingReapply = true;
             }
         }
 
@@ -370,10 +370,10 @@ namespace ZALDEDEX.EyesColorCustom
                 // A new digit pressed while other digits were already held with Ctrl, or two
                 // digits landing in the same frame, counts as a combo. Holding Ctrl+5 and then
                 // pressing 7 yields the blink list Red, Love. A lone press of 6 selects Green.
-                bool wasHolding = (_ctrlHeldDigitsPrev.Count > 0) && downNow.Any(d => d != 0);
+                bool isCombo = (_ctrlHeldDigitsPrev.Count > 0) && downNow.Any(d => d != 0);
                 if (downNow.Count >= 2)
                 {
-                    wasHolding = true;
+                    isCombo = true;
                 }
 
                 HashSet<int> comboDigits = new HashSet<int>();
@@ -393,7 +393,7 @@ namespace ZALDEDEX.EyesColorCustom
                 {
                     _eyeUseDefault = false;
 
-                    if (wasHolding && mapped.Count >= 2)
+                    if (isCombo && mapped.Count >= 2)
                     {
                         _eyeBlinkList.Clear();
                         _eyeBlinkList.AddRange(mapped);
@@ -532,11 +532,11 @@ namespace ZALDEDEX.EyesColorCustom
                 bool useBlink = _enabled.Value && _eyeBlinkList.Count >= 2;
                 if (useBlink)
                 {
-                    float blinkForInterval = Mathf.Clamp(_blinkIntervalSeconds.Value, 0.05f, 5.0f);
+                    float blinkInterval = Mathf.Clamp(_blinkIntervalSeconds.Value, 0.05f, 5.0f);
                     // Polling at half the blink step means each colour in the blink list is
                     // sampled at least twice. With a 0.2 s apply interval and a 0.2 s blink the
                     // loop waits 0.1 s. A 5 s blink keeps the 0.2 s apply interval.
-                    interval = Mathf.Clamp(Mathf.Min(interval, blinkForInterval * 0.5f), 0.05f, 2.0f);
+                    interval = Mathf.Clamp(Mathf.Min(interval, blinkInterval * 0.5f), 0.05f, 2.0f);
                 }
 
                 yield return new WaitForSeconds(interval);
@@ -573,14 +573,14 @@ namespace ZALDEDEX.EyesColorCustom
                 _cachedHealth = health;
                 _lastAppliedEyeOverride = false;
                 _lastAppliedPupilOverride = false;
-                _pendingReapplyAfterScene = true;
+                _pendingReapply = true;
             }
 
-            if (_pendingReapplyAfterScene)
+            if (_pendingReapply)
             {
                 ApplyEye();
                 ApplyPupil();
-                _pendingReapplyAfterScene = false;
+                _pendingReapply = false;
                 // Every reapply shows the HUD, which includes every scene change. During the
                 // one-second cosmetic window the panel is therefore kept in its hold state.
                 BumpHud();
@@ -856,7 +856,7 @@ namespace ZALDEDEX.EyesColorCustom
         /// </summary>
         private void MarkReapply()
         {
-            _pendingReapplyAfterScene = true;
+            _pendingReapply = true;
             _cachedAvatar = null;
             _cachedHealth = null;
         }
@@ -868,7 +868,7 @@ namespace ZALDEDEX.EyesColorCustom
         private void MarkCosmeticReapply()
         {
             _lastCosmeticReapplyRequestTime = Time.unscaledTime;
-            _pendingReapplyAfterScene = true;
+            _pendingReapply = true;
             _lastAppliedEyeOverride = false;
             _lastAppliedPupilOverride = false;
         }
@@ -1651,8 +1651,7 @@ namespace ZALDEDEX.EyesColorCustom
                         return false;
                     }
 
-                    object avatarValue = avatarField.GetValue(visualsValue);
-                    PlayerAvatar avatar = avatarValue as PlayerAvatar;
+                    PlayerAvatar avatar = avatarField.GetValue(visualsValue) as PlayerAvatar;
                     return avatar != null && avatar.isLocal;
                 }
                 catch
