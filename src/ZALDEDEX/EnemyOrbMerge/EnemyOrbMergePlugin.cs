@@ -21,16 +21,15 @@ using UnityEngine;
 namespace ZALDEDEX.EnemyOrbMerge
 {
     /// <summary>
-    /// Registers the class with BepInEx under the same GUID, name and version that the constants
-    /// below repeat; the GUID string also becomes the Harmony instance id in Awake, so UnpatchSelf
-    /// in OnDestroy removes only the patches applied under that id.
+    /// Registers the class with BepInEx under the GUID, name and version constants below; the
+    /// GUID string also becomes the Harmony instance id in Awake, so UnpatchSelf in OnDestroy
+    /// removes only the patches applied under that id.
     /// </summary>
-    [BepInPlugin("ZALDEDEX.EnemyOrbMerge", "EnemyOrbMerge", "4.0.0")]
+    [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
     public sealed class EnemyOrbMergePlugin : BaseUnityPlugin
     {
         /// <summary>
-        /// Kept identical to the attribute literals; PluginVersion appears only in the load log
-        /// line.
+        /// Besides the attribute, PluginVersion appears only in the load log line.
         /// </summary>
         public const string PluginGuid = "ZALDEDEX.EnemyOrbMerge";
         public const string PluginName = "EnemyOrbMerge";
@@ -591,14 +590,12 @@ namespace ZALDEDEX.EnemyOrbMerge
                 pendingPairKeys.Remove(pending.Key);
                 processed++;
 
-                OrbEntry first;
-                if (!trackedOrbs.TryGetValue(pending.FirstId, out first))
+                if (!trackedOrbs.TryGetValue(pending.FirstId, out OrbEntry first))
                 {
                     continue;
                 }
 
-                OrbEntry second;
-                if (!trackedOrbs.TryGetValue(pending.SecondId, out second))
+                if (!trackedOrbs.TryGetValue(pending.SecondId, out OrbEntry second))
                 {
                     continue;
                 }
@@ -731,8 +728,7 @@ namespace ZALDEDEX.EnemyOrbMerge
                 return null;
             }
 
-            OrbEntry existing;
-            if (trackedOrbs.TryGetValue(created.Id, out existing))
+            if (trackedOrbs.TryGetValue(created.Id, out OrbEntry existing))
             {
                 return existing;
             }
@@ -748,9 +744,9 @@ namespace ZALDEDEX.EnemyOrbMerge
         /// </summary>
         private static ulong BuildPairKey(int firstId, int secondId)
         {
-            uint low = (uint)Mathf.Min(firstId, secondId);
-            uint high = (uint)Mathf.Max(firstId, secondId);
-            return ((ulong)low << 32) | high;
+            uint smaller = (uint)Mathf.Min(firstId, secondId);
+            uint larger = (uint)Mathf.Max(firstId, secondId);
+            return ((ulong)smaller << 32) | larger;
         }
 
         /// <summary>
@@ -999,10 +995,9 @@ namespace ZALDEDEX.EnemyOrbMerge
                         continue;
                     }
 
-                    object affected = itemOrbObjectAffectedField.GetValue(itemOrbObject);
                     // objectAffected only has to be enumerable; elements that are not
                     // PhysGrabObject are ignored.
-                    System.Collections.IEnumerable enumerable = affected as System.Collections.IEnumerable;
+                    System.Collections.IEnumerable enumerable = itemOrbObjectAffectedField.GetValue(itemOrbObject) as System.Collections.IEnumerable;
                     if (enumerable == null)
                     {
                         continue;
@@ -1084,8 +1079,7 @@ namespace ZALDEDEX.EnemyOrbMerge
                         continue;
                     }
 
-                    object target = itemDroneMagnetTargetPhysGrabObjectField.GetValue(drone);
-                    PhysGrabObject physObj = target as PhysGrabObject;
+                    PhysGrabObject physObj = itemDroneMagnetTargetPhysGrabObjectField.GetValue(drone) as PhysGrabObject;
                     if (physObj != null)
                     {
                         indestructibleTargets.Add(physObj);
@@ -1125,24 +1119,24 @@ namespace ZALDEDEX.EnemyOrbMerge
         /// false, which clears any electricity timers. Errors are logged and swallowed, so the
         /// calling merge goes on.
         /// </summary>
-        private void ReapplyVanillaEnemyOrbInvincibility(OrbEntry winner, bool allowElectricityEffect)
+        private void ReapplyVanillaEnemyOrbInvincibility(OrbEntry orb, bool allowElectricityEffect)
         {
             try
             {
-                if (winner == null || winner.EnemyValuable == null || winner.ImpactDetector == null)
+                if (orb == null || orb.EnemyValuable == null || orb.ImpactDetector == null)
                 {
                     return;
                 }
 
-                EnemyValuable enemyValuable = winner.EnemyValuable;
-                PhysGrabObjectImpactDetector impactDetector = winner.ImpactDetector;
+                EnemyValuable enemyValuable = orb.EnemyValuable;
+                PhysGrabObjectImpactDetector impactDetector = orb.ImpactDetector;
 
                 impactDetector.destroyDisable = true;
                 SetImpactDetectorIndestructibleSpawnTimer(impactDetector, 0.1f);
 
-                if (winner.PhysGrabObject != null)
+                if (orb.PhysGrabObject != null)
                 {
-                    winner.PhysGrabObject.OverrideIndestructible(0.1f);
+                    orb.PhysGrabObject.OverrideIndestructible(0.1f);
                 }
 
                 if (EnemyValuableIndestructibleTimerField != null)
@@ -1159,12 +1153,12 @@ namespace ZALDEDEX.EnemyOrbMerge
 
                 if (allowElectricityEffect)
                 {
-                    BeginInvincibilityElectricityEffect(winner);
+                    BeginInvincibilityElectricityEffect(orb);
                 }
                 else
                 {
-                    winner.InvincibilityEffectEndTime = 0f;
-                    winner.NextInvincibilityEffectRefreshTime = 0f;
+                    orb.InvincibilityEffectEndTime = 0f;
+                    orb.NextInvincibilityEffectRefreshTime = 0f;
                 }
             }
             catch (Exception e)
@@ -2102,8 +2096,7 @@ namespace ZALDEDEX.EnemyOrbMerge
             /// </summary>
             public void UpdateCachedBounds()
             {
-                Bounds bounds;
-                HasCachedBounds = TryGetCombinedBounds(Colliders, out bounds);
+                HasCachedBounds = TryGetCombinedBounds(Colliders, out Bounds bounds);
 
                 if (!HasCachedBounds)
                 {
