@@ -352,7 +352,7 @@ namespace ZALDEDEX.ClownBeamTrackingEnhancements
                 PhotonView pv = GetPhotonView(beamer);
                 if (pv != null)
                 {
-                    pv.RPC("UpdatePlayerTargetRPC", Photon.Pun.RpcTarget.All, new object[]
+                    pv.RPC("UpdatePlayerTargetRPC", RpcTarget.All, new object[]
                     {
                         target.photonView.ViewID
                     });
@@ -421,9 +421,9 @@ namespace ZALDEDEX.ClownBeamTrackingEnhancements
             AttackRuntime rt = GetRuntime(beamer);
             if (rt != null && rt.MoveTarget.HasValue)
             {
-                Vector3 left = rt.MoveTarget.Value - nav.transform.position;
-                left.y = 0f;
-                if (left.sqrMagnitude > 0.0625f) return;
+                Vector3 toMoveTarget = rt.MoveTarget.Value - nav.transform.position;
+                toMoveTarget.y = 0f;
+                if (toMoveTarget.sqrMagnitude > 0.0625f) return;
                 rt.MoveTarget = null;
             }
 
@@ -984,8 +984,7 @@ namespace ZALDEDEX.ClownBeamTrackingEnhancements
                 GetBeamDuration(out float dMin, out float dMax);
                 // Equal bounds give a fixed duration. Otherwise, for example, a range of 2 to 4
                 // might draw 3.1 s, which is about 186 frames at 60 fps.
-                float dur = (dMin == dMax) ? dMin : UnityEngine.Random.Range(dMin, dMax);
-                FR_StateTimer(__instance) = dur;
+                FR_StateTimer(__instance) = (dMin == dMax) ? dMin : UnityEngine.Random.Range(dMin, dMax);
 
                 AttackRuntime rt = GetRuntime(__instance);
                 if (rt != null)
@@ -1025,7 +1024,7 @@ namespace ZALDEDEX.ClownBeamTrackingEnhancements
             // reads the updated value.
             ref float timer = ref FR_StateTimer(__instance);
             timer -= Time.deltaTime;
-            if (FR_StateTimer(__instance) <= 0f)
+            if (timer <= 0f)
             {
                 CallUpdateState(__instance, EnemyBeamer.State.AttackEnd);
             }
@@ -1057,8 +1056,7 @@ namespace ZALDEDEX.ClownBeamTrackingEnhancements
         [HarmonyPrefix]
         private static void LaserLogic_Prefix(EnemyBeamer __instance)
         {
-            float range = Mathf.Clamp(ClownBeamTrackingEnhancements.CfgLaserRange.Value, 1f, 300f);
-            FR_LaserRange(__instance) = range;
+            FR_LaserRange(__instance) = Mathf.Clamp(ClownBeamTrackingEnhancements.CfgLaserRange.Value, 1f, 300f);
         }
 
         /// <summary>
@@ -1109,25 +1107,24 @@ namespace ZALDEDEX.ClownBeamTrackingEnhancements
             // is kept, so it blends with the pitch-only value stored on the previous frame.
             Quaternion aimTarget = Quaternion.Euler(Quaternion.LookRotation(target.PlayerVisionTarget.VisionTransform.position - __instance.laserRayTransform.position).eulerAngles.x, 0f, 0f);
 
-            Quaternion prev = FR_AimVerticalTarget(__instance);
+            Quaternion blendedAim = FR_AimVerticalTarget(__instance);
             // An identity value, set outside attacks, counts as no previous aim, so the first
             // attack frame takes the aim rotation directly instead of blending toward it at 2
             // times deltaTime.
-            if (prev == Quaternion.identity)
+            if (blendedAim == Quaternion.identity)
             {
-                prev = aimTarget;
+                blendedAim = aimTarget;
             }
             else
             {
-                prev = Quaternion.Lerp(prev, aimTarget, 2f * Time.deltaTime);
+                blendedAim = Quaternion.Lerp(blendedAim, aimTarget, 2f * Time.deltaTime);
             }
 
             // The world rotation is applied only briefly so that eulerAngles.x can be read from
             // it, and the old rotation is put back before anything else reads the transform.
             Quaternion oldRot = __instance.laserRayTransform.rotation;
-            __instance.laserRayTransform.rotation = prev;
-            Quaternion localRot = __instance.laserRayTransform.localRotation;
-            localRot = Quaternion.Euler(__instance.laserRayTransform.eulerAngles.x, 0f, 0f);
+            __instance.laserRayTransform.rotation = blendedAim;
+            Quaternion localRot = Quaternion.Euler(__instance.laserRayTransform.eulerAngles.x, 0f, 0f);
             __instance.laserRayTransform.rotation = oldRot;
 
             // The stored value is a pitch-only rotation, and on the next frame it is the value
@@ -1174,12 +1171,12 @@ namespace ZALDEDEX.ClownBeamTrackingEnhancements
                 }
                 else
                 {
-                    Quaternion rot = FR_AimHorizontalTarget(__instance);
-                    float result = FR_AimHorizontalResult(__instance);
+                    Quaternion aim = FR_AimHorizontalTarget(__instance);
+                    float aimYawOffset = FR_AimHorizontalResult(__instance);
                     // The aim yaw plus aimHorizontalResult gives the final yaw, and
                     // UpdateAimHorizontalToTarget resets that offset to 0 whenever it sets the
                     // aim.
-                    newRotTarget = Quaternion.Euler(rot.eulerAngles.x, rot.eulerAngles.y + result, rot.eulerAngles.z);
+                    newRotTarget = Quaternion.Euler(aim.eulerAngles.x, aim.eulerAngles.y + aimYawOffset, aim.eulerAngles.z);
                 }
             }
             else if (__instance.currentState == EnemyBeamer.State.MeleeStart)
