@@ -1,7 +1,7 @@
 /*
- * Clown jobs C2..C8: senses (C2), beam range (C3), knockback (C4), zero start delay (C5), the attack
- * with its walk, random move, jump, target switch and spin (C6), no kick (C7) and tracking (C8, at
- * one pitch rate whichever way the clown faces), with the rules they rest on: no compounding,
+ * The clown's senses, beam range, knockback, zero start delay, the attack with its walk, random
+ * move, jump, target switch and spin, no kick and tracking (at one pitch rate whichever way the
+ * clown faces), with the rules they rest on: no compounding,
  * reversed duration bounds, target switch only to another player in range with the fallback to the
  * last switched one, and clients never driving the clown.
  */

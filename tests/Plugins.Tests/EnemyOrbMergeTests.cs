@@ -1,5 +1,5 @@
 /*
- * EnemyOrbMerge jobs O2..O8: enemy orbs (0.5 m boxes) placed in a level merge on the host through
+ * EnemyOrbMerge: enemy orbs (0.5 m boxes) placed in a level merge on the host through
  * the contact that the frame loop sends, or through the fallback scan when they are within the
  * skin but not touching; then the winner order, both caps, the timing settings, the effects, clients
  * and scene loads. At 60 fps a merge tick comes every 4 frames with the default 0.05 s interval,

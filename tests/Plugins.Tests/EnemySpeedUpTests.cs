@@ -1,5 +1,5 @@
 /*
- * EnemySpeedUp jobs S1..S10 (load, move speed, attack move speed, exclusion, damage rage, animation
+ * EnemySpeedUp's jobs (load, move speed, attack move speed, exclusion, damage rage, animation
  * and effects, timer acceleration, late spawn, live reload, logging), then the rules they rest on: no
  * compounding on re-apply, exclusion by exact type or GameObject name, the master-client rule, the
  * damage-rage factor and the debounced reload. The first late-spawn pass runs 2 s after load.

@@ -1,5 +1,5 @@
 /*
- * EyesColorCustom jobs E2..E9: the default eye (Random rolled per level) renewed each apply interval,
+ * EyesColorCustom: the default eye (Random rolled per level) renewed each apply interval,
  * Ctrl eye keys with blink lists and cycling, Shift pupil keys, the HUD panel, the hidden command,
  * suppressed expression keys, reapplying on cosmetics rebuilds and scene changes, and Enabled=false.
  * The local player is built with Level.Player before the plugin loads (the apply loop takes its first

@@ -1,5 +1,5 @@
 /*
- * Load jobs C1, O1 and E1: each plugin added as the loader adds it binds its settings into its
+ * Loading the ZALDEDEX plugins: each plugin added as the loader adds it binds its settings into its
  * config file, applies its patches, and takes them away when destroyed.
  */
 using System.IO;
